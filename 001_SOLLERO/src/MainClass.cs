@@ -20,6 +20,7 @@ namespace SOLLERO
 		public static void Main(string[] args)
 		{
 			string sessionID;
+			string quamevikHttp = Environment.GetEnvironmentVariable("QUAMEVIK_HTTP") ?? QUAMEVIK_HTTP;
 
 			if (args.Length != 5)
 			{
@@ -65,7 +66,7 @@ namespace SOLLERO
 				parameters["txtpassword"] = args[2];
 
 
-				var response = client.UploadValues(QUAMEVIK_HTTP + QUAMEVIK_SESSION_OPEN, "POST", parameters);
+				var response = client.UploadValues(quamevikHttp + QUAMEVIK_SESSION_OPEN, "POST", parameters);
 
 				string responseString = Encoding.UTF8.GetString(response);
 				if (responseString.Contains("ICPKERR:"))
@@ -86,7 +87,7 @@ namespace SOLLERO
 				parameters["sessionID"] = sessionID;
 				parameters["period"] = args[3];
 
-				response = client.UploadValues(QUAMEVIK_HTTP + QUAMEVIK_INVOCES_GET, "POST", parameters);
+				response = client.UploadValues(quamevikHttp + QUAMEVIK_INVOCES_GET, "POST", parameters);
 
 				File.WriteAllText(args[4], Encoding.UTF8.GetString(response));
 
@@ -95,7 +96,7 @@ namespace SOLLERO
 
 				parameters["sessionID"] = sessionID;
 
-				response = client.UploadValues(QUAMEVIK_HTTP + QUAMEVIK_SESSION_CLOSE, "POST", parameters);
+				response = client.UploadValues(quamevikHttp + QUAMEVIK_SESSION_CLOSE, "POST", parameters);
 			}
 		}
 	}

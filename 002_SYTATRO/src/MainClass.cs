@@ -19,6 +19,7 @@ namespace SYTATRO
 
 		public static void Main(string[] args)
 		{
+			string quamevikHttp = Environment.GetEnvironmentVariable("QUAMEVIK_HTTP") ?? QUAMEVIK_HTTP;
 			// Expected order: user name, customer number, password, output file path.
 			if (args.Length != 4)
 			{
@@ -66,7 +67,7 @@ namespace SYTATRO
 				openArgs["txtcustomernumber"] = args[1];
 				openArgs["txtpassword"] = args[2];
 
-				var response = wb.UploadValues(QUAMEVIK_HTTP + QUAMEVIK_SESSION_OPEN, "POST", openArgs);
+				var response = wb.UploadValues(quamevikHttp + QUAMEVIK_SESSION_OPEN, "POST", openArgs);
 				var responseStr = Encoding.UTF8.GetString(response);
 
 				if (responseStr.Contains("ICPKERR:"))
@@ -87,7 +88,7 @@ namespace SYTATRO
 				var getArgs = new NameValueCollection();
 				getArgs["sessionID"] = responseStr;
 
-				response = wb.UploadValues(QUAMEVIK_HTTP + QUAMEVIK_CUSTOMERS_GET, "POST", getArgs);
+				response = wb.UploadValues(quamevikHttp + QUAMEVIK_CUSTOMERS_GET, "POST", getArgs);
 
 				File.WriteAllText(args[3], Encoding.UTF8.GetString(response));
 
@@ -96,7 +97,7 @@ namespace SYTATRO
 				// The close call reuses the session ID, not the customer list held in response.
 				closeArgs["sessionID"] = responseStr;
 
-				response = wb.UploadValues(QUAMEVIK_HTTP + QUAMEVIK_SESSION_CLOSE, "POST", closeArgs);
+				response = wb.UploadValues(quamevikHttp + QUAMEVIK_SESSION_CLOSE, "POST", closeArgs);
 			}
 		}
 	}
