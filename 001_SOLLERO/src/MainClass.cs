@@ -12,7 +12,7 @@ namespace SOLLERO
 		private const int ERROR_CANNOT_WRITE_FILE = -2;
 		private const int ERROR_FILE_EXISTS = -3;
 
-		private const string QUAMEVIK_HTTP = "http://www.invoiceportal.example/sk/api/";
+		private const string QUAMEVIK_HTTP = "https://www.invoiceportal.example/sk/api/";
 		private const string QUAMEVIK_SESSION_OPEN = "session/open";
 		private const string QUAMEVIK_SESSION_CLOSE = "session/close";
 		private const string QUAMEVIK_INVOCES_GET = "invoice/get";
