@@ -15,7 +15,7 @@ namespace SOLLERO
 		private const string QUAMEVIK_HTTP = "https://www.invoiceportal.example/sk/api/";
 		private const string QUAMEVIK_SESSION_OPEN = "session/open";
 		private const string QUAMEVIK_SESSION_CLOSE = "session/close";
-		private const string QUAMEVIK_INVOCES_GET = "invoice/get";
+		private const string QUAMEVIK_INVOICES_GET = "invoice/get";
 
 		public static void Main(string[] args)
 		{
@@ -87,7 +87,7 @@ namespace SOLLERO
 				parameters["sessionID"] = sessionID;
 				parameters["period"] = args[3];
 
-				response = client.UploadValues(quamevikHttp + QUAMEVIK_INVOCES_GET, "POST", parameters);
+				response = client.UploadValues(quamevikHttp + QUAMEVIK_INVOICES_GET, "POST", parameters);
 
 				File.WriteAllText(args[4], Encoding.UTF8.GetString(response));
 
