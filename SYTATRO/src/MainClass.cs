@@ -58,16 +58,16 @@ namespace SYTATRO
 			// The flags are added with OR, so protocols that are already enabled stay on.
 			ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-			using (var wb = new WebClient())
+			using (var client = new WebClient())
 			{
-				wb.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+				client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
 
 				var openArgs = new NameValueCollection();
 				openArgs["txtusername"] = args[0];
 				openArgs["txtcustomernumber"] = args[1];
 				openArgs["txtpassword"] = args[2];
 
-				var response = wb.UploadValues(quamevikHttp + QUAMEVIK_SESSION_OPEN, "POST", openArgs);
+				var response = client.UploadValues(quamevikHttp + QUAMEVIK_SESSION_OPEN, "POST", openArgs);
 				var responseStr = Encoding.UTF8.GetString(response);
 
 				if (responseStr.Contains("ICPKERR:"))
@@ -88,7 +88,7 @@ namespace SYTATRO
 				var getArgs = new NameValueCollection();
 				getArgs["sessionID"] = responseStr;
 
-				response = wb.UploadValues(quamevikHttp + QUAMEVIK_CUSTOMERS_GET, "POST", getArgs);
+				response = client.UploadValues(quamevikHttp + QUAMEVIK_CUSTOMERS_GET, "POST", getArgs);
 
 				File.WriteAllText(args[3], Encoding.UTF8.GetString(response));
 
@@ -97,7 +97,7 @@ namespace SYTATRO
 				// The close call reuses the session ID, not the customer list held in response.
 				closeArgs["sessionID"] = responseStr;
 
-				response = wb.UploadValues(quamevikHttp + QUAMEVIK_SESSION_CLOSE, "POST", closeArgs);
+				response = client.UploadValues(quamevikHttp + QUAMEVIK_SESSION_CLOSE, "POST", closeArgs);
 			}
 		}
 	}
